@@ -1,0 +1,5 @@
+using Microsoft.Data.Sqlite;
+
+namespace DalraVel.Core
+{
+}
