@@ -14,6 +14,8 @@ public enum LicenseStatus
     Expired,        // licence run out
     WrongMachine,
     Invalid,
+    Revoked,
+    LicenseCheckFailed,
 }
 
-public enum LicenseEdition { Trial, Seat, Site }
+public enum LicenseEdition { Trial, SingleSeat, Site }
