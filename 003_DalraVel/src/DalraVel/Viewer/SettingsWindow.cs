@@ -47,7 +47,7 @@ namespace DalraVel.Viewer
         private static readonly Brush ScrollThumbBrush = Brush("#C3CAD4");
         private static readonly Brush ScrollThumbHoverBrush = Brush("#A6AFBC");
         private static readonly AppLanguage[] LanguageOrder = {
-            AppLanguage.English, AppLanguage.Italian, AppLanguage.Spanish, AppLanguage.French
+            AppLanguage.Automatic, AppLanguage.English, AppLanguage.Italian, AppLanguage.Romanian
         };
 
         private static readonly string[] InsertPositions = { "Active", "Right", "Left", "Above" };
@@ -348,7 +348,7 @@ namespace DalraVel.Viewer
             _sortOrderBox.Items.Add(Text.Get("settings.photos.sort.name"));
             // Index mapping: 0 is Newest, 1 is Oldest and 2 is Name. SaveSettings uses the same
             // mapping in reverse.
-            _sortOrderBox.SelectedIndex = _settings.PhotoSortOrder == PhotoSortOrder.Oldest ? 1 : (_settings.PhotoSortOrder == PhotoSortOrder.Name ? 2 : 0);
+            _sortOrderBox.SelectedIndex = _settings.PhotoSortOrder == PhotoSortOrder.OldestFirst ? 1 : (_settings.PhotoSortOrder == PhotoSortOrder.ByName ? 2 : 0);
             _sortOrderBox.FontSize = 12;
             _sortOrderBox.Height = 24;
             _sortOrderBox.Width = 200;
@@ -604,7 +604,7 @@ namespace DalraVel.Viewer
                 var text = parts[index];
                 // Parts that the rule recognises as front or back words are left out, since they
                 // never carry season, SKU or colour.
-                if (rule.ClassifyKind(text) != PhotoKind.Unclassified)
+                if (rule.ClassifyKind(text) != PhotoKind.Other)
                 {
                     continue;
                 }
@@ -883,8 +883,8 @@ namespace DalraVel.Viewer
                 SkuGalleryDialog.ShowWarning(this, Text.Get("settings.naming.title"), Text.Get("settings.naming.check"), error);
                 return;
             }
-            _settings.PhotoSortOrder = _sortOrderBox.SelectedIndex == 1 ? PhotoSortOrder.Oldest
-                : _sortOrderBox.SelectedIndex == 2 ? PhotoSortOrder.Name : PhotoSortOrder.Newest;
+            _settings.PhotoSortOrder = _sortOrderBox.SelectedIndex == 1 ? PhotoSortOrder.OldestFirst
+                : _sortOrderBox.SelectedIndex == 2 ? PhotoSortOrder.ByName : PhotoSortOrder.NewestFirst;
             _settings.SeasonFilter = _seasonFilterBox.Text.Trim();
             // An empty or non-numeric limit is stored as 0. ConfigureControls shows 0 or less as
             // an empty box, so an empty box round-trips as 0.

@@ -183,7 +183,7 @@ internal sealed class SkuGallerySettings
         {
             settings.LatestSeasonOnly = true;
             settings.PhotoLimit = 0;
-            settings.PhotoSortOrder = PhotoSortOrder.DateDescending;
+            settings.PhotoSortOrder = PhotoSortOrder.NewestFirst;
             settings.NamingMode = "positions";
         }
 

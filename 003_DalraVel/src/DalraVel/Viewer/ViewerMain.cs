@@ -61,7 +61,7 @@ namespace DalraVel.Viewer
             }
             // The Italian file is tried only when Italian is the active language. Otherwise the
             // order is Guide.html, then Guide.en.html.
-            if (Text.Current == AppLanguage.Italiano)
+            if (Text.Current == AppLanguage.Italian)
             {
                 string italian = Path.Combine(root, "Guide", "Guide.it.html");
                 if (File.Exists(italian))
