@@ -7,8 +7,8 @@ using System.Windows.Media;
 namespace DalraVel.Viewer
 {
     /// <summary>
-    /// The look every SkuGallery dialog shares: white window, ink text, crisp layout, and text
-    /// boxes whose border takes the accent colour while they have focus.
+    /// The look every SkuGallery dialog shares: white window, ink text, crisp layout, and the
+    /// accent colours of the buttons and text selection.
     /// </summary>
     internal static class DialogChrome
     {
@@ -28,14 +28,10 @@ namespace DalraVel.Viewer
             window.UseLayoutRounding = true;
             window.SnapsToDevicePixels = true;
             TextOptions.SetTextFormattingMode(window, TextFormattingMode.Display);
-            // An implicit style for the window's text boxes. Windows that set a text box's own
-            // brushes keep them; the focus trigger still marks the box being typed in.
+            // Text boxes take the line colour for their border and the accent for selected text.
             var textBox = new Style(typeof(TextBox));
             textBox.Setters.Add(new Setter(Control.BorderBrushProperty, LineBrush));
             textBox.Setters.Add(new Setter(TextBoxBase.SelectionBrushProperty, AccentBrush));
-            var focused = new Trigger { Property = UIElement.IsKeyboardFocusWithinProperty, Value = true };
-            focused.Setters.Add(new Setter(Control.BorderBrushProperty, AccentBrush));
-            textBox.Triggers.Add(focused);
             window.Resources[typeof(TextBox)] = textBox;
         }
 
