@@ -59,7 +59,7 @@ namespace DalraVel.Viewer
             _options = options;
             BuildLayout();
             ApplySavedBounds(SkuGallerySettings.Load());
-            Loaded += (_, _) => Search(options.Sku);
+            Loaded += (_, _) => Search(_options.Sku);
         }
 
         /// <summary>
