@@ -23,10 +23,23 @@ namespace DalraVel.ExcelAddIn
         private static DateTime indexNoticeUntilUtc = DateTime.MinValue;
         private static Process runningIndexProcess;
         private static FileSystemWatcher indexWatcher;
+        private static string indexWatcherSignature = string.Empty;
+        // Without a watcher nothing vouches for the folder, so the state starts dirty.
+        private static bool indexWatcherDirty = true;
+        private static string indexMessage = string.Empty;
+        private static string indexNoticePrimary = string.Empty;
+        private static string indexNoticeSecondary = string.Empty;
+        private static readonly object IndexStatusLock = new object();
+        private static readonly object IndexProcessLock = new object();
+        private static readonly object IndexWatcherLock = new object();
+        // Without a clean watcher (after Excel restarts) an index younger than this is trusted.
+        private static readonly TimeSpan FreshIndexSkipWindow = TimeSpan.FromMinutes(10);
 
         // ── Report state ────────────────────────────────────────────
         private static volatile bool isReporting;
         private static int reportPercent;
+        private static string reportMessage = string.Empty;
+        private static readonly object ReportStatusLock = new object();
 
         private const double PixelsPerPoint = 1.3333333333333333;
         private const double NominalPointsPerColumnUnit = 5.25;
