@@ -37,16 +37,16 @@ namespace DalraVel.ExcelAddIn
             }
             AddInActions.Startup();
             Text.Use(AddInSettings.Load().Language);
-            StartPart(ApplyTaskPaneSettings, "photo panel");
-            StartPart(ApplyContextMenuSettings, "context menu item");
-            StartPart(ApplyShortcutSettings, "F4 shortcut");
+            RunPart(ApplyTaskPaneSettings, "photo panel");
+            RunPart(ApplyContextMenuSettings, "context menu item");
+            RunPart(ApplyShortcutSettings, "F4 shortcut");
             Application.SheetSelectionChange += Application_SheetSelectionChange;
         }
 
         private void ThisAddIn_Shutdown(object sender, EventArgs e)
         {
             Application.SheetSelectionChange -= Application_SheetSelectionChange;
-            AddInActions.Shutdown();
+            RunPart(AddInActions.Shutdown, "shutdown");
             if (photoPaneHost != null)
             {
                 photoPaneHost.PrepareForExcelShutdown();
@@ -60,17 +60,18 @@ namespace DalraVel.ExcelAddIn
         }
 
         /// <summary>
-        /// A part that cannot start is logged and left out, so the rest of the add-in still starts.
+        /// A part that fails is logged and left out, so the rest of the add-in still starts or shuts
+        /// down (where WPF cannot load, the dialogs' shutdown fails).
         /// </summary>
-        private static void StartPart(Action start, string part)
+        private static void RunPart(Action part, string name)
         {
             try
             {
-                start();
+                part();
             }
             catch (Exception ex)
             {
-                DiagnosticLog.Error("Could not set up the " + part, ex);
+                DiagnosticLog.Error("The add-in's " + name + " failed", ex);
             }
         }
 

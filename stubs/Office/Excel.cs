@@ -266,6 +266,8 @@ namespace Microsoft.Office.Interop.Excel
         public int Row => r1;
         public int Column => c1;
         public Range Cells => new Range(sheet, r1, c1, r2, c2);
+        public Range Rows => new Range(sheet, r1, c1, r2, c2, RowsKind);
+        public Range Columns => new Range(sheet, r1, c1, r2, c2, ColumnsKind);
 
         /// <summary>Cells, or rows for a Rows range and columns for a Columns range, as in Excel.</summary>
         public int Count => kind == RowsKind ? r2 - r1 + 1
