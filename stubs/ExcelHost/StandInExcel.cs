@@ -125,15 +125,17 @@ namespace DalraVel.ExcelHost
             Invoke(() => ((Excel.Worksheet)Application.ActiveSheet).get_Range(address).Select());
 
         /// <summary>
-        /// Waits while a ribbon status line shows a running percentage (work in the background),
-        /// then lets what that work posted to Excel's thread run.
+        /// Waits until no ribbon status line has shown a running percentage (work in the
+        /// background) for a second, then lets what that work posted to Excel's thread run.
         /// </summary>
         public void WaitWhileBusy(TimeSpan timeout)
         {
-            DateTime until = DateTime.UtcNow + timeout;
-            while (DateTime.UtcNow < until && StatusLabels.Any(id => Label(id).EndsWith("%", StringComparison.Ordinal)))
+            DateTime until = DateTime.UtcNow + timeout, quietSince = DateTime.UtcNow;
+            while (DateTime.UtcNow < until && DateTime.UtcNow - quietSince < TimeSpan.FromSeconds(1))
+            {
+                if (StatusLabels.Any(id => Label(id).EndsWith("%", StringComparison.Ordinal))) quietSince = DateTime.UtcNow;
                 Thread.Sleep(100);
-            Thread.Sleep(300);
+            }
             Invoke(() => { });
         }
 

@@ -423,8 +423,9 @@ namespace Microsoft.Office.Interop.Excel
             using (var stream = new MemoryStream(File.ReadAllBytes(Filename)))
             using (var image = Image.FromStream(stream))
             {
-                ownWidth = image.Width * 72f / image.HorizontalResolution;
-                ownHeight = image.Height * 72f / image.VerticalResolution;
+                // A file that gives no resolution is read at the screen's 96 pixels an inch.
+                ownWidth = image.Width * 72f / (image.HorizontalResolution > 0 ? image.HorizontalResolution : 96);
+                ownHeight = image.Height * 72f / (image.VerticalResolution > 0 ? image.VerticalResolution : 96);
             }
             var shape = new Shape(sheet, "Picture " + ++added, Left, Top, Width < 0 ? ownWidth : Width, Height < 0 ? ownHeight : Height);
             items.Add(shape);
