@@ -57,6 +57,9 @@ namespace DalraVel.ExcelAddIn
                 case "reindexButton":
                     AddInActions.ReindexPhotos();
                     break;
+                case "reportButton":
+                    AddInActions.CreatePhotoReport();
+                    break;
                 case "settingsButton":
                     AddInActions.LaunchViewerTool("--settings", "Settings");
                     break;

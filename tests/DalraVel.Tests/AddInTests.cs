@@ -167,4 +167,59 @@ public class AddInTests : IDisposable
         Assert.True(Excel.IsVisible("homePhotosGroup"));
         Assert.Equal((AddInSettings.DefaultHomeTabGroupLabel, "Foto SKU"), (Excel.Label("homePhotosGroup"), Excel.Label("homePhotosButton")));
     }
+
+    [Fact]
+    public void PhotoReportWritesARowForEachSelectedSkuIntoANewSheet()
+    {
+        Photo("26W_A100_BLK_front.jpg");
+        Photo("26W_A100_BLK_back.jpg");
+        Photo("25S_B200_RED_front.jpg");
+        Settings(s =>
+        {
+            s.PhotoFolder = Path.Combine(root, "photos");
+            s.DatabasePath = Path.Combine(root, "index.db");
+        });
+        Excel.Press("reindexButton");
+        Until(() => Excel.Label("indexSecondaryStatus") == "3 photos");
+        var skus = NewSheet("SKU", "A100", "B200", "", "C300");
+        Excel.Select("A2:A5");
+
+        var before = Excel.Messages.Length;
+        Excel.Press("reportButton");
+        Assert.StartsWith("Report ", Excel.Label("reportPrimaryStatus"));
+        Assert.Equal(["message: A photo report is already running in the background."], MessagesDuring(() => Excel.Press("reportButton")));
+        Until(() => Excel.Messages.Length > before + 1);
+
+        Assert.Equal("message: Photo report: 3 SKUs checked, 1 without photos, 0 failed.", Excel.Messages.Last());
+        var report = Excel.Invoke(() => (Xl.Worksheet)Excel.Application.ActiveSheet);
+        Assert.NotSame(skus, report);
+        Assert.Equal(["SKU", "Status", "Photos", "A100", "OK", 2, "B200", "OK", 1, "C300", "Missing photos", 0],
+            ((Array)report.get_Range("A1:C4").Value2).Cast<object>());
+        Assert.Equal(4, report.UsedRange.Rows.Count);
+        Assert.Equal(("", ""), (Excel.Label("reportPrimaryStatus"), Excel.Label("reportSecondaryStatus")));
+        Assert.Empty(ReportFiles());
+    }
+
+    [Fact]
+    public void PhotoReportRefusesAnEmptySelectionAndTellsAWorkerFailure()
+    {
+        Settings(s => s.DatabasePath = Path.Combine(root, "none.db"));
+        NewSheet("SKU");
+        Excel.Select("B1:B9");
+        Assert.Equal(["message: Select the cells with the SKUs to check."], MessagesDuring(() => Excel.Press("reportButton")));
+
+        Excel.Select("A1");
+        var before = Excel.Messages.Length;
+        Excel.Press("reportButton");
+        Until(() => Excel.Messages.Length > before);
+        Assert.Equal("message: Could not create the photo report: The photo index does not exist yet: run Reindex first.", Excel.Messages[before]);
+        Assert.False(AddInActions.IsReporting);
+        Assert.Empty(ReportFiles());
+    }
+
+    private static string[] ReportFiles()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "SkuGalleryPro");
+        return Directory.Exists(folder) ? Directory.GetFiles(folder, "report-*") : [];
+    }
 }
