@@ -193,19 +193,7 @@ namespace DalraVel.ExcelAddIn
         {
             try
             {
-                string latest = null;
-                using (var stream = new FileStream(progressPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (var reader = new StreamReader(stream))
-                {
-                    string line;
-                    while ((line = reader.ReadLine()) != null)
-                    {
-                        if (!string.IsNullOrWhiteSpace(line))
-                        {
-                            latest = line;
-                        }
-                    }
-                }
+                string latest = ReadLastProgressLine(progressPath);
 
                 // PROGRESS|percent|message, as for the index; held below 100 until the sheet is
                 // written.

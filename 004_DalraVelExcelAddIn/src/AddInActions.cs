@@ -517,22 +517,7 @@ namespace DalraVel.ExcelAddIn
                     return;
                 }
 
-                string latest = null;
-                // FileShare.ReadWrite lets the file be read while the worker still has it open for
-                // writing.
-                using (var stream = new FileStream(progressPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                using (var reader = new StreamReader(stream))
-                {
-                    string line;
-                    // Only the last non-blank line matters; earlier lines are older progress.
-                    while ((line = reader.ReadLine()) != null)
-                    {
-                        if (!string.IsNullOrWhiteSpace(line))
-                        {
-                            latest = line;
-                        }
-                    }
-                }
+                string latest = ReadLastProgressLine(progressPath);
 
                 if (!string.IsNullOrWhiteSpace(latest))
                 {
@@ -542,6 +527,27 @@ namespace DalraVel.ExcelAddIn
             catch
             {
             }
+        }
+
+        private static string ReadLastProgressLine(string progressPath)
+        {
+            string latest = null;
+            // FileShare.ReadWrite lets the file be read while the worker still has it open for
+            // writing.
+            using (var stream = new FileStream(progressPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            using (var reader = new StreamReader(stream))
+            {
+                string line;
+                // Only the last non-blank line matters; earlier lines are older progress.
+                while ((line = reader.ReadLine()) != null)
+                {
+                    if (!string.IsNullOrWhiteSpace(line))
+                    {
+                        latest = line;
+                    }
+                }
+            }
+            return latest;
         }
 
         private static void HandleIndexProgressLine(string line)
