@@ -471,6 +471,8 @@ namespace DalraVel.ExcelAddIn
                         }
                         ReadLatestProgress(progressPath);
                     }
+                    // The wait without a timeout also waits for the last lines of standard error.
+                    process.WaitForExit();
 
                     // One last read after exit picks up the final line, which can be written
                     // between the last poll and the exit.

@@ -127,7 +127,7 @@ public class AddInTests : IDisposable
         var before = Excel.Messages.Length;
         Excel.Press("reindexButton");
         Until(() => Excel.Messages.Length > before);
-        Assert.StartsWith("message: Could not rebuild the index: ", Excel.Messages[before]);
+        Assert.Equal("message: Could not rebuild the index: SQLite Error 14: 'unable to open database file'.", Excel.Messages[before]);
         Assert.Equal("Not indexed yet", Excel.Label("indexPrimaryStatus"));
     }
 
