@@ -21,17 +21,23 @@ namespace DalraVel.ExcelAddIn
         /// </summary>
         private static void LaunchViewer(string sku)
         {
-            OpenDesktopWindow(new[] { sku ?? string.Empty, "--db", AddInSettings.Load().DatabasePath }, "Photos", null);
+            OpenDesktopWindow(new[] { sku ?? string.Empty, "--db", AddInSettings.Load().DatabasePath }, "Photos", LicenseGate.Invalidate);
         }
 
         /// <summary>
-        /// Opens the settings, licence or about window. Closing the settings window applies what it
-        /// saved.
+        /// Opens the settings, licence or about window.
         /// </summary>
         internal static void LaunchViewerTool(string argument, string name)
         {
-            OpenDesktopWindow(new[] { argument }, name, argument == "--settings" ? ApplySettingsChanges : (Action)null);
+            OpenDesktopWindow(new[] { argument }, name, ClosedAction(argument));
         }
+
+        /// <summary>
+        /// Closing the settings window applies what it saved; the licence may have changed in the
+        /// licence or about window (or the photo window's licence check), so the gate reads it again.
+        /// </summary>
+        internal static Action ClosedAction(string argument) =>
+            argument == "--settings" ? ApplySettingsChanges : LicenseGate.Invalidate;
 
         /// <summary>
         /// The dialogs run in this process on their own thread, owned by Excel's window. What they

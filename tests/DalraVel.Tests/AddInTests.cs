@@ -132,6 +132,23 @@ public class AddInTests : IDisposable
     }
 
     [Fact]
+    public void ClosingTheLicenceWindowMakesThePaneReadTheLicenceAgain()
+    {
+        // An altered trial record ends the trial with no expiry, so the gate keeps that state.
+        var trial = Path.Combine(AddInSettings.SettingsDirectory, LicenseManager.TrialFileName);
+        File.WriteAllText(trial, "0|altered");
+        LicenseGate.Invalidate();
+        var ended = LicenseGate.Check();
+        Assert.NotEmpty(ended);
+
+        // The licence changes while the window is open (here: a new trial).
+        File.Delete(trial);
+        Assert.Equal(ended, LicenseGate.Check());
+        AddInActions.ClosedAction("--license")();
+        Assert.Empty(LicenseGate.Check());
+    }
+
+    [Fact]
     public void ContextMenuItemFollowsTheSettingAndEndsInTheAddInsMessageWithoutWpf()
     {
         Settings(s => s.ShowContextMenuItem = true);

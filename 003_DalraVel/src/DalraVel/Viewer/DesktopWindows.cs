@@ -55,9 +55,11 @@ public static class DesktopWindows
                         // key even if ShowDialog throws.
                         try { licenseWindow.ShowDialog(); }
                         finally { windows.Remove(licenseKey); }
-                        // If the licence is still not usable, no photo window opens and neither
-                        // callback is called.
-                        if (stopping || !licenseManager.GetState().IsUsable) return;
+                        if (stopping) return;
+                        // The licence may have changed: closing is reported. If it is still not
+                        // usable, no photo window opens.
+                        closed?.Invoke();
+                        if (!licenseManager.GetState().IsUsable) return;
                     }
                 }
                 var dialog = (Window)(mode == "settings" ? new SettingsWindow()
