@@ -149,6 +149,14 @@ public class AddInTests : IDisposable
     }
 
     [Fact]
+    public void UserGuideButtonOpensTheGuideTheBuildPlaces()
+    {
+        // Opening the page needs a browser: without one the add-in tells why it could not.
+        var messages = MessagesDuring(() => Excel.Press("guideButton"));
+        Assert.All(messages, m => Assert.StartsWith("message: Cannot open the user guide. ", m));
+    }
+
+    [Fact]
     public void ContextMenuItemFollowsTheSettingAndEndsInTheAddInsMessageWithoutWpf()
     {
         Settings(s => s.ShowContextMenuItem = true);

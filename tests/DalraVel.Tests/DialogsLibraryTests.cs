@@ -82,6 +82,8 @@ public class SkuGallerySettingsTests
     }
 }
 
+// The guide test moves the guide that the add-in's tests open.
+[Collection("settings")]
 public class ViewerOptionsAndGuideTests
 {
     [Fact]
@@ -115,17 +117,23 @@ public class ViewerOptionsAndGuideTests
     {
         // The program's install root is two folders above the library, e.g. root\bin\DalraVel.dll.
         var root = Path.GetDirectoryName(Path.GetDirectoryName(typeof(SkuGallerySettings).Assembly.Location))!;
+        var shipped = Path.Combine(root, "Guide", "Guide.html");
         var guide = Path.Combine(root, "Guide", "Guide.en.html");
-        Directory.CreateDirectory(Path.GetDirectoryName(guide)!);
+        Assert.Equal(shipped, UserGuide.FindPath());
+
+        // Without the guide the build places there: the English one, then none.
+        File.Move(shipped, shipped + ".aside");
         try
         {
             File.WriteAllText(guide, "<html></html>");
             Assert.Equal(guide, UserGuide.FindPath());
+            File.Delete(guide);
+            Assert.Null(UserGuide.FindPath());
         }
         finally
         {
-            Directory.Delete(Path.GetDirectoryName(guide)!, true);
+            File.Delete(guide);
+            File.Move(shipped + ".aside", shipped);
         }
-        Assert.Null(UserGuide.FindPath());
     }
 }
