@@ -63,6 +63,7 @@ public static class CloudLicense
     {
         try
         {
+            UpdateCheck.EnsureModernTls();
             using var client = new HttpClient { Timeout = Timeout };
             string body = JsonSerializer.Serialize(new Dictionary<string, string> { ["code"] = code, ["machine"] = HardwareId.Current });
             using var response = await client.PostAsync(ServerUrl + action, new StringContent(body, Encoding.UTF8, "application/json")).ConfigureAwait(false);

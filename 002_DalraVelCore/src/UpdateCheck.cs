@@ -166,7 +166,7 @@ public static class UpdateCheck
     /// .NET Framework's HttpWebRequest only speaks TLS 1.0/1.1 until the flags are set; where
     /// TLS 1.3 is not supported, TLS 1.2 alone is enabled.
     /// </summary>
-    private static void EnsureModernTls()
+    internal static void EnsureModernTls()
     {
         try
         {
