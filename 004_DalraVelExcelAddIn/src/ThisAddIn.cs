@@ -35,6 +35,10 @@ namespace DalraVel.ExcelAddIn
             {
                 SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             }
+            // Excel runs no Windows Forms message loop of its own: when the outermost modal loop
+            // (any message box) ends, Windows Forms would swap this context for a plain one that
+            // posts to the thread pool. Turned off, it leaves this one for the thread's life.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
             AddInActions.Startup();
             Text.Use(AddInSettings.Load().Language);
             RunPart(ApplyTaskPaneSettings, "photo panel");
