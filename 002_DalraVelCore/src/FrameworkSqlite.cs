@@ -1,8 +1,9 @@
 namespace DalraVel.Core;
 
 /// <summary>
-/// Points Microsoft.Data.Sqlite at the system's SQLite library, once per process, since
-/// .NET Framework does not load the provider's native bundle by itself.
+/// Points Microsoft.Data.Sqlite at the SQLite library of the build's bundle, once per process: a
+/// build made on Windows loads the e_sqlite3.dll it ships under runtimes\win-x86 or win-x64\native,
+/// a build made elsewhere the system's sqlite3 (as under Mono).
 /// </summary>
 internal static class FrameworkSqlite
 {
