@@ -30,9 +30,12 @@ namespace DalraVel.Viewer
         private readonly TextBlock _licenseText = new TextBlock();
         private readonly TextBlock _updateText = new TextBlock();
         private readonly Button _updateButton = CreateButton(Text.Get("update.check"), false);
+        private readonly Action? _licenseClosed;
 
-        public AboutWindow()
+        /// <param name="licenseClosed">Told when the licence window opened from here closes.</param>
+        public AboutWindow(Action? licenseClosed = null)
         {
+            _licenseClosed = licenseClosed;
             BuildLayout();
             RefreshLicense();
         }
@@ -175,6 +178,7 @@ namespace DalraVel.Viewer
         private void ManageLicense()
         {
             new LicenseWindow { Owner = this, WindowStartupLocation = WindowStartupLocation.CenterOwner }.ShowDialog();
+            _licenseClosed?.Invoke();
             RefreshLicense();
         }
 

@@ -63,7 +63,7 @@ public static class DesktopWindows
                     }
                 }
                 var dialog = (Window)(mode == "settings" ? new SettingsWindow()
-                    : mode == "about" ? new AboutWindow()
+                    : mode == "about" ? new AboutWindow(closed)
                     : mode == "license" ? new LicenseWindow()
                     : new PhotoViewerWindow(options));
                 if (options.OwnerWindowHandle != 0) new WindowInteropHelper(dialog).Owner = new IntPtr(options.OwnerWindowHandle);
