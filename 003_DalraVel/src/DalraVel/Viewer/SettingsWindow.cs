@@ -869,20 +869,20 @@ namespace DalraVel.Viewer
             _settings.PaneShowThumbnails = _paneThumbnailsBox.IsChecked == true;
             _settings.PaneDock = _paneDockBox.SelectedIndex >= 0 ? SkuGallerySettings.PaneDocks[_paneDockBox.SelectedIndex] : "Right";
             _settings.PaneLookupTrigger = _paneTriggerBox.SelectedIndex >= 0 ? SkuGallerySettings.PaneTriggers[_paneTriggerBox.SelectedIndex] : "Manual";
-            // The settings are reloaded here so that ResolvePaneSize can compare against values
-            // stored while this dialog was open.
-            var latest = SkuGallerySettings.Load();
-            _settings.PaneWidth = ResolvePaneSize(_paneWidthBox.Text, _settings.PaneWidth, latest.PaneWidth, 380);
-            _settings.PaneHeight = ResolvePaneSize(_paneHeightBox.Text, _settings.PaneHeight, latest.PaneHeight, 260);
-            // The naming rule is checked before sort order, season filter, limit and rule are
-            // applied and before Save. On failure nothing is written to disk and the dialog stays
-            // open.
+            // The naming rule is checked before pane size, sort order, season filter, limit and
+            // rule are applied and before Save. On failure nothing is written to disk and the
+            // dialog stays open, with the sizes it opened with kept for the next attempt.
             var rule = BuildRuleFromInputs();
             if (!rule.Validate(out var error))
             {
                 SkuGalleryDialog.ShowWarning(this, Text.Get("settings.naming.title"), Text.Get("settings.naming.check"), error);
                 return;
             }
+            // The settings are reloaded here so that ResolvePaneSize can compare against values
+            // stored while this dialog was open.
+            var latest = SkuGallerySettings.Load();
+            _settings.PaneWidth = ResolvePaneSize(_paneWidthBox.Text, _settings.PaneWidth, latest.PaneWidth, 380);
+            _settings.PaneHeight = ResolvePaneSize(_paneHeightBox.Text, _settings.PaneHeight, latest.PaneHeight, 260);
             _settings.PhotoSortOrder = _sortOrderBox.SelectedIndex == 1 ? PhotoSortOrder.OldestFirst
                 : _sortOrderBox.SelectedIndex == 2 ? PhotoSortOrder.ByName : PhotoSortOrder.NewestFirst;
             _settings.SeasonFilter = _seasonFilterBox.Text.Trim();

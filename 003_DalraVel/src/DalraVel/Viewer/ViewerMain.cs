@@ -81,13 +81,13 @@ namespace DalraVel.Viewer
     /// <summary>
     /// Represents immutable options for the SKU Gallery viewer.
     /// </summary>
-    /// <param name="Sku">The SKU, or an empty value when the window must ask for it.</param>
+    /// <param name="Sku">The SKU, or null or empty when the window must ask for it.</param>
     /// <param name="DatabasePath">The database path.</param>
     /// <param name="PhotoFolder">Optional photo folder to index or reindex.</param>
     /// <param name="Reindex">Whether indexing must be refreshed before opening.</param>
     /// <param name="ReindexOnly">Whether only reindexing is requested.</param>
-    /// <param name="PhotoExtensions">Comma-separated extensions to include.</param>
-    /// <param name="PhotoExcludeContains">Comma-separated text fragments to exclude from file names.</param>
+    /// <param name="PhotoExtensions">Comma-separated extensions to include, or null for the saved ones.</param>
+    /// <param name="PhotoExcludeContains">Comma-separated text fragments to exclude from file names, or null for the saved ones.</param>
     /// <param name="SkuListPath">Optional external SKU list.</param>
     /// <param name="ReportTsvPath">Optional TSV report path.</param>
     /// <param name="ProgressFilePath">Optional progress file path.</param>
@@ -95,7 +95,7 @@ namespace DalraVel.Viewer
     /// <param name="AboutMode">Whether the window must open the about dialog.</param>
     /// <param name="LicenseMode">Whether the window must open the license dialog.</param>
     /// <param name="OwnerWindowHandle">The parent window handle, or zero.</param>
-    public sealed record ViewerOptions(string Sku, string DatabasePath, string? PhotoFolder, bool Reindex, bool ReindexOnly, string PhotoExtensions, string PhotoExcludeContains, string? SkuListPath, string? ReportTsvPath, string? ProgressFilePath, bool SettingsMode, bool AboutMode, bool LicenseMode, long OwnerWindowHandle)
+    public sealed record ViewerOptions(string? Sku, string DatabasePath, string? PhotoFolder, bool Reindex, bool ReindexOnly, string? PhotoExtensions, string? PhotoExcludeContains, string? SkuListPath, string? ReportTsvPath, string? ProgressFilePath, bool SettingsMode, bool AboutMode, bool LicenseMode, long OwnerWindowHandle)
     {
         /// <summary>
         /// Parses options from command-line arguments.
@@ -210,7 +210,7 @@ namespace DalraVel.Viewer
                     sku = CleanArg(args[i]);
                 }
             }
-            return new ViewerOptions(sku!, databasePath, photoFolder, reindex, reindexOnly, photoExtensions!, photoExcludeContains!, skuListPath, reportTsvPath, progressFilePath, settingsMode, aboutMode, licenseMode, ownerWindowHandle);
+            return new ViewerOptions(sku, databasePath, photoFolder, reindex, reindexOnly, photoExtensions, photoExcludeContains, skuListPath, reportTsvPath, progressFilePath, settingsMode, aboutMode, licenseMode, ownerWindowHandle);
         }
 
         /// <summary>
