@@ -704,9 +704,9 @@ namespace DalraVel.ExcelAddIn
                 foreach (string line in File.ReadAllLines(existingPath))
                 {
                     int sep = line.IndexOf('=');
-                    // Key matching ignores case. Lines with no '=' are not carried over, so such
-                    // lines are dropped on save.
-                    if (sep > 0 && !knownKeys.Contains(line.Substring(0, sep)))
+                    // Key matching ignores case and, as Load does, spaces around the key. Lines
+                    // with no '=' are not carried over, so such lines are dropped on save.
+                    if (sep > 0 && !knownKeys.Contains(line.Substring(0, sep).Trim()))
                         extraLines.Add(line);
                 }
             }

@@ -15,8 +15,9 @@ namespace DalraVel.ExcelAddIn
         {
             Bitmap bitmap = LoadBitmap(imageId);
             if (bitmap == null) return null;
-            // The converter receives a clone, and the bitmap from LoadBitmap is disposed here.
-            using (bitmap) return ToPictureDisp((Image)bitmap.Clone());
+            // The converter receives a clone and makes its own picture from it, so the clone and
+            // the bitmap from LoadBitmap are both disposed here.
+            using (bitmap) using (Image clone = (Image)bitmap.Clone()) return ToPictureDisp(clone);
         }
 
         public static Bitmap LoadBitmap(string imageId)

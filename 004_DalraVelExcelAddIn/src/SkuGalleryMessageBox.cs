@@ -62,6 +62,9 @@ namespace DalraVel.ExcelAddIn
 
                 Font labelFont = new Font("Segoe UI", 9.25f, FontStyle.Regular, GraphicsUnit.Point);
                 Font buttonFont = new Font("Segoe UI", 9f, FontStyle.Regular, GraphicsUnit.Point);
+                // The form does not dispose the fonts it was given, so they go when it does.
+                Font formFont = Font;
+                Disposed += delegate { formFont.Dispose(); labelFont.Dispose(); buttonFont.Dispose(); };
                 // Both buttons take the wider caption's width plus 52 px padding, so OK and Cancel
                 // are the same size.
                 Size okText = TextRenderer.MeasureText("OK", buttonFont);

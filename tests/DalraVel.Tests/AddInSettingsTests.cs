@@ -12,7 +12,7 @@ public class AddInSettingsTests
     public void SavesAndLoadsBackKeepingUnknownLines()
     {
         Directory.CreateDirectory(AddInSettings.SettingsDirectory);
-        File.WriteAllLines(AddInSettings.SettingsPath, ["PhotoFolder=/old", "AddedLater=kept = as is", "no key here"]);
+        File.WriteAllLines(AddInSettings.SettingsPath, ["PhotoFolder=/old", " PaneDock = Left", "AddedLater=kept = as is", "no key here"]);
         AddInSettings.InvalidateCache();
         var settings = AddInSettings.Load();
         settings.PhotoFolder = "/photos";
