@@ -502,7 +502,9 @@ namespace DalraVel.Core
 
         private static string? GroupValue(Match match, string name)
         {
-            Group group = match.Groups[name];
+            // Validate accepts the group names in any case, so a group named in another case is
+            // read too.
+            Group group = match.Groups.Cast<Group>().FirstOrDefault(candidate => candidate.Success && string.Equals(candidate.Name, name, StringComparison.OrdinalIgnoreCase)) ?? match.Groups[name];
             return group.Success && group.Value.Length > 0 ? group.Value : null;
         }
 

@@ -70,10 +70,10 @@ public sealed class PhotoScanner
         }
 
         // Configured extensions may omit the leading dot; "jpg" is stored as ".jpg". Blank entries
-        // become empty and match nothing.
+        // are dropped, so they match nothing, not even files without an extension.
         var allowedExtensions = extensions is null
             ? DefaultExtensions
-            : new HashSet<string>(extensions.Select(NormalizeExtension), StringComparer.OrdinalIgnoreCase);
+            : new HashSet<string>(extensions.Select(NormalizeExtension).Where(extension => extension.Length > 0), StringComparer.OrdinalIgnoreCase);
 
         var exclusions = NormalizeExclusions(excludeContaining);
 
