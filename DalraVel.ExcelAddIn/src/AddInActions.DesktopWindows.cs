@@ -1,10 +1,6 @@
 using System;
 using System.Diagnostics;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
@@ -109,44 +105,6 @@ namespace DalraVel.ExcelAddIn
             catch (Exception ex)
             {
                 ShowExcelMessage("Cannot open the user guide. " + ex.Message, MessageBoxIcon.Warning);
-            }
-        }
-
-        /// <summary>
-        /// Excel embeds a picture at its file's full size, so a photo taller than the insert needs
-        /// (heightPoints at PixelsPerPoint) is scaled down into a JPEG copy in the temp folder. A
-        /// photo no taller than that is returned as it is.
-        /// </summary>
-        private static string CreateResampledCopy(string photoPath, double heightPoints)
-        {
-            int targetHeight = (int)Math.Ceiling(heightPoints * PixelsPerPoint);
-            using (var source = Image.FromFile(photoPath))
-            {
-                if (targetHeight <= 0 || source.Height <= targetHeight)
-                {
-                    return photoPath;
-                }
-                int targetWidth = Math.Max(1, (int)Math.Round(source.Width * (double)targetHeight / source.Height));
-                var folder = Path.Combine(Path.GetTempPath(), "SkuGalleryPro");
-                Directory.CreateDirectory(folder);
-                var copyPath = Path.Combine(folder, "insert-" + Guid.NewGuid().ToString("N") + ".jpg");
-                using (var copy = new Bitmap(targetWidth, targetHeight))
-                {
-                    using (var graphics = Graphics.FromImage(copy))
-                    {
-                        // A JPEG has no transparency: transparent parts become white, not black.
-                        graphics.Clear(Color.White);
-                        graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                        graphics.DrawImage(source, 0, 0, targetWidth, targetHeight);
-                    }
-                    var jpeg = ImageCodecInfo.GetImageEncoders().First(codec => codec.FormatID == ImageFormat.Jpeg.Guid);
-                    using (var parameters = new EncoderParameters(1))
-                    {
-                        parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, JpegQuality);
-                        copy.Save(copyPath, jpeg, parameters);
-                    }
-                }
-                return copyPath;
             }
         }
     }
