@@ -1,5 +1,0 @@
-using Microsoft.Data.Sqlite;
-
-namespace DalraVel.Core
-{
-}
