@@ -1,12 +1,10 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using MySqlConnector;
 
 namespace DalraVel.Core
 {
@@ -330,12 +328,12 @@ namespace DalraVel.Core
                         ? Convert.ToString(reader.GetValue(1), CultureInfo.InvariantCulture)
                         : null;
                     // A row whose SKU value is null falls back to matching on its path.
-                    string wanted = sku ?? path;
+                    string matchText = sku ?? path;
                     PhotoRecord? parsed = null;
                     for (int index = 0; index < unique.Count; index++)
                     {
                         string needle = unique[index];
-                        if (wanted.IndexOf(needle, StringComparison.OrdinalIgnoreCase) < 0)
+                        if (matchText.IndexOf(needle, StringComparison.OrdinalIgnoreCase) < 0)
                         {
                             continue;
                         }

@@ -52,7 +52,7 @@ namespace DalraVel.Core
             switch (options.Provider)
             {
                 case PhotoDatabaseProvider.SqlServer:
-                    var driver = new SqlConnectionStringBuilder
+                    var sqlServer = new SqlConnectionStringBuilder
                     {
                         DataSource = options.Server.StartsWith(@"(localdb)\", StringComparison.OrdinalIgnoreCase) ? options.Server : options.Server + "," + port,
                         InitialCatalog = options.Database, IntegratedSecurity = options.WindowsAuthentication,
@@ -61,7 +61,7 @@ namespace DalraVel.Core
                         Encrypt = SqlConnectionEncryptOption.Mandatory, TrustServerCertificate = options.TrustServerCertificate,
                         ConnectTimeout = 8, ApplicationName = "SkuGallery",
                     };
-                    return driver.ConnectionString;
+                    return sqlServer.ConnectionString;
                 case PhotoDatabaseProvider.PostgreSql:
                     var npgsql = new NpgsqlConnectionStringBuilder
                     {

@@ -140,11 +140,11 @@ public sealed class PhotoIndexDatabase
         EnsureCreatedOrRecreate();
 
         // Paths compare case-insensitively here, matching the dictionary built by Snapshot.
-        var changed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var upserts = new List<PhotoRecord>();
         foreach (var photo in photos)
         {
-            changed.Add(photo.FullPath);
+            seen.Add(photo.FullPath);
             // A photo is written only when it is new or differs from the stored record, so
             // unchanged files cost nothing.
             if (!known.TryGetValue(photo.FullPath, out var existing) || existing != photo) upserts.Add(photo);
@@ -157,7 +157,7 @@ public sealed class PhotoIndexDatabase
         // which keeps entries for folders that were not scanned.
         foreach (var path in known.Keys)
         {
-            if (changed.Contains(path)) continue;
+            if (seen.Contains(path)) continue;
             if (IsUnderAnyRoot(path, preservedRoots))
             {
                 preservedMissing++;
@@ -320,7 +320,7 @@ public sealed class PhotoIndexDatabase
         using var connection = OpenConnection();
         // With LatestSeasonOnly, only matches whose season equals the highest season prefix among
         // the matches are kept; null prefixes compare as ''.
-        var latestSeasonJoin = filter.LatestSeasonOnly
+        var latestSeasonClause = filter.LatestSeasonOnly
             ? "WHERE COALESCE(season_prefix, '') = (SELECT season_prefix FROM latest)"
             : string.Empty;
         var rowOrderSql = filter.SortOrder switch
@@ -342,7 +342,7 @@ public sealed class PhotoIndexDatabase
         var season = filter.HasSeasonFilter ? filter.SeasonFilter.Trim() : string.Empty;
         // The count uses the same filters without the limit, so totalCount can exceed the number
         // of photos returned.
-        var totalCount = CountMatches(connection, normalizedSku, latestSeasonJoin, season);
+        var totalCount = CountMatches(connection, normalizedSku, latestSeasonClause, season);
         if (totalCount == 0) return PhotoSearchResult.Empty;
 
         using var command = connection.CreateCommand();
@@ -381,7 +381,7 @@ public sealed class PhotoIndexDatabase
                     file_size,
                     modified_at_utc
                 FROM matches
-            """ + "\r\n    " + latestSeasonJoin + "\r\n    ORDER BY " + rowOrderSql + "\r\n    LIMIT $limit\r\n)\r\nORDER BY " + resultOrderSql;
+            """ + "\r\n    " + latestSeasonClause + "\r\n    ORDER BY " + rowOrderSql + "\r\n    LIMIT $limit\r\n)\r\nORDER BY " + resultOrderSql;
         command.Parameters.AddWithValue("$sku", normalizedSku);
         command.Parameters.AddWithValue("$like_sku", LiteralContainsPattern(normalizedSku));
         command.Parameters.AddWithValue("$season_filter", season);
@@ -403,7 +403,7 @@ public sealed class PhotoIndexDatabase
     private static int CountMatches(
         SqliteConnection connection,
         string sku,
-        string seasonFilter,
+        string latestSeasonClause,
         string season)
     {
         using var command = connection.CreateCommand();
@@ -421,7 +421,7 @@ public sealed class PhotoIndexDatabase
                 FROM matches
             )
             SELECT COUNT(*) FROM matches
-            """ + "\n" + seasonFilter;
+            """ + "\n" + latestSeasonClause;
         command.Parameters.AddWithValue("$sku", sku);
         command.Parameters.AddWithValue("$like_sku", LiteralContainsPattern(sku));
         command.Parameters.AddWithValue("$season_filter", season);

@@ -108,14 +108,14 @@ public static class PhotoSearchOrdering
         var limited = options.HasLimit ? ordered.Take(options.Limit).ToList() : ordered.ToList();
         // After limiting, results are regrouped by Kind, keeping sort rank within each kind. The
         // chosen sort decides which photos survive the limit, not the final grouping.
-        var withRanks = limited
+        var grouped = limited
             .Select((photo, rank) => new { Photo = photo, Rank = rank })
             .OrderBy(item => item.Photo.Kind)
             .ThenBy(item => item.Rank)
             .Select(item => item.Photo)
             .ToList();
 
-        return new PhotoSearchResult(withRanks, totalMatches);
+        return new PhotoSearchResult(grouped, totalMatches);
     }
 }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Http;
-using System.Reflection;
 using System.Text.Json;
 using System.Threading.Tasks;
 
@@ -157,9 +156,8 @@ public static class UpdateCheck
 
     private static string CurrentVersionString()
     {
-        var v = typeof(UpdateCheck).Assembly.GetName().Version;
         // Falls back to "1.0" only when the assembly carries no version.
-        return (v?.ToString() ?? "1.0");
+        return typeof(UpdateCheck).Assembly.GetName().Version?.ToString() ?? "1.0";
     }
 
     /// <summary>
