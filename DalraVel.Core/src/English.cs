@@ -5,9 +5,9 @@ using System.Collections.Generic;
 namespace DalraVel.Core
 {
     /// <summary>
-    /// Holds the English text for every key the add-in looks up. The Italian class must carry the
-    /// same key set, because callers go through these tables by key and nothing here pairs the two
-    /// files. A key added or renamed in one file has to be added or renamed in the other as well.
+    /// Holds the English text for every key the add-in looks up. The Italian and Romanian classes
+    /// must carry the same key set, because callers go through these tables by key and nothing here
+    /// pairs the files. A key added or renamed in one file has to be added or renamed in the others.
     /// </summary>
     internal static class English
     {

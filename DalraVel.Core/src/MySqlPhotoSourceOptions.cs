@@ -1,5 +1,3 @@
-using MySqlConnector;
-
 namespace DalraVel.Core {
     /// <summary>
     /// Settings for reading photo paths from a database table. Despite the name, the engine
@@ -27,7 +25,7 @@ namespace DalraVel.Core {
         public bool WindowsAuthentication { get; set; }
 
         /// <summary>
-        /// SQL Server only: accept a server that presents a self-signed
+        /// SQL Server and PostgreSQL: accept a server that presents a self-signed
         /// certificate.
         /// </summary>
         public bool TrustServerCertificate { get; set; }

@@ -8,12 +8,12 @@ namespace DalraVel.Core;
 /// The printed measurements live in the host application, which has no business telling
 /// Excel which numbers mean which size. The core therefore owns only three canonical
 /// heights - the small / medium / large values the settings designer maps each print size
-/// to - and their conversion into the Points unit OpenXmlExcelApi measures
-/// <c>Size.Height</c> in.
+/// to - and their conversion into the Points unit Excel measures
+/// <c>Shape.Height</c> in.
 /// </para>
 /// <para>
 /// Images are sized by height alone. Photos in a collection are mixed portrait and
-/// landscape; OpenXML preserves an individual image's own aspect ratio from its pixel
+/// landscape; the insert keeps an individual image's own aspect ratio from its pixel
 /// dimensions, so a common height renders the whole set at a consistent visual weight.
 /// </para>
 /// </remarks>
@@ -32,10 +32,10 @@ public static class PhotoInsertSizes
     public const PhotoInsertSize Default = PhotoInsertSize.Large;
 
     /// <summary>
-    /// OpenXmlExcelApi measures image height in Points - 72 per inch, 28.346456692913385 per
+    /// Excel measures image height in Points - 72 per inch, 28.346456692913385 per
     /// centimetre.
     /// </summary>
-    public const double PointsPerCentimetre = 2.8346456692913385E+001;
+    public const double PointsPerCentimetre = 28.346456692913385;
 
     /// <summary>
     /// Converts a size to its height in centimetres.
@@ -58,7 +58,7 @@ public static class PhotoInsertSizes
     }
 
     /// <summary>
-    /// Converts a size to the height OpenXmlExcelApi measures images in.
+    /// Converts a size to the height Excel measures images in.
     /// </summary>
     /// <param name="size">The size to convert.</param>
     /// <returns>The height, in Points.</returns>

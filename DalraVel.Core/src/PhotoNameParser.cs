@@ -12,7 +12,7 @@ namespace DalraVel.Core;
 public static class PhotoNameParser
 {
     /// <summary>
-    /// Parses a photo file using the built-in lifestyle rule.
+    /// Parses a photo file using the built-in default rule.
     /// </summary>
     /// <param name="fullPath">The full path of the photo file.</param>
     /// <returns>A photo record.</returns>
@@ -36,7 +36,7 @@ public static class PhotoNameParser
     }
 
     /// <summary>
-    /// Classifies a file name as a flat lay or a lifestyle shot.
+    /// Classifies a file name as a front, back or other photo.
     /// </summary>
     /// <param name="fileName">The file name to classify.</param>
     /// <returns>The photo kind.</returns>

@@ -6,10 +6,10 @@ namespace DalraVel.Core;
 /// <param name="FileName">The file name without its directory.</param>
 /// <param name="FullPath">The full path of the file.</param>
 /// <param name="SeasonPrefix">The season prefix taken from the start of the name.</param>
-/// <param name="FullSku">An SKU formed by joining the model and colour codes.</param>
+/// <param name="FullSku">The season and model codes joined by the separator, or the model alone with no season.</param>
 /// <param name="ModelCode">The model code.</param>
 /// <param name="ColorCode">The colour code.</param>
-/// <param name="Kind">Whether this is a flat lay or a lifestyle shot.</param>
+/// <param name="Kind">Whether the photo shows the front, the back or something else.</param>
 /// <param name="FileSize">The file size in bytes.</param>
 /// <param name="ModifiedAtUtc">When the file was last written, in UTC.</param>
 public sealed record PhotoRecord(

@@ -1,5 +1,3 @@
-using System.Text.Json;
-
 namespace DalraVel.Core;
 
 public sealed class UpdateCheckResult
