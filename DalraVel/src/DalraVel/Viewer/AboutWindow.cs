@@ -17,7 +17,6 @@ namespace DalraVel.Viewer
     /// </summary>
     public sealed class AboutWindow : Window
     {
-        private static readonly Brush InkBrush = Brush("#1F2933");
         private static readonly Brush MutedBrush = Brush("#5E6A78");
         private static readonly Brush LineBrush = Brush("#C9D3DF");
         private static readonly Brush AccentBrush = Brush("#6B2A8F");

@@ -52,7 +52,7 @@ namespace DalraVel.Viewer
     {
         public static Button Create(string text, bool primary, double minWidth)
         {
-            var button = new Button
+            return new Button
             {
                 Content = text,
                 MinWidth = minWidth,
@@ -66,7 +66,6 @@ namespace DalraVel.Viewer
                 BorderThickness = new Thickness(1),
                 Template = CreateTemplate(primary),
             };
-            return button;
         }
 
         /// <summary>

@@ -33,9 +33,9 @@ namespace DalraVel.Viewer
         private const double TextFieldWidth = 300d;
 
         private static readonly Brush WindowBrush = Brush("#FFFFFF");
-        private static readonly Brush InkBrush = Brush("#1F2933");
+        private static readonly Brush InkBrush = Brush(InkHex);
         private static readonly Brush MutedBrush = Brush("#5E6A78");
-        private static readonly Brush LineBrush = Brush("#C9D3DF");
+        private static readonly Brush LineBrush = Brush(LineHex);
         private static readonly Brush AccentBrush = Brush(AccentHex);
         private static readonly Brush AccentHoverBrush = Brush(AccentHoverHex);
         private static readonly Brush OkBrush = Brush("#1B7F4B");
@@ -58,7 +58,7 @@ namespace DalraVel.Viewer
         private TextBlock _mySqlHint;
 
         private readonly SkuGallerySettings _settings;
-        private bool _isFastClosing;
+        private bool _isClosing;
         private readonly TextBox _photoFolderBox = new TextBox();
         private readonly TextBox _extensionsBox = new TextBox();
         private readonly TextBox _excludeContainsBox = new TextBox();
@@ -220,7 +220,7 @@ namespace DalraVel.Viewer
             ok.IsDefault = true;
             actions.Children.Add(ok);
             var close = CreateButton(Text.Get("button.cancel"), false);
-            close.Click += delegate { FastExit(); };
+            close.Click += delegate { CloseOnce(); };
             close.IsCancel = true;
             actions.Children.Add(close);
             Grid.SetColumn(actions, 1);
@@ -301,7 +301,7 @@ namespace DalraVel.Viewer
             ConfigureTextBox(_homeTabButtonBox, _settings.HomeTabButtonLabel);
             foreach (var homeTabField in new[] { _homeTabButtonBox })
             {
-                homeTabField.MaxLength = 64;
+                homeTabField.MaxLength = SkuGallerySettings.MaxHomeTabLabelLength;
                 homeTabField.Width = 180;
                 homeTabField.HorizontalAlignment = HorizontalAlignment.Left;
                 // The label box starts enabled only when the home tab option is on, and the check
@@ -752,7 +752,7 @@ namespace DalraVel.Viewer
         /// </summary>
         private static int ReadPosition(TextBox box)
         {
-            return int.TryParse(box.Text.Trim(), out var value) && value > 0 ? value : 0;
+            return int.TryParse(box.Text.Trim(), out var value) && value > 0 ? value : NamingRule.NoPosition;
         }
 
         private StackPanel BuildViewerSection()
@@ -889,10 +889,10 @@ namespace DalraVel.Viewer
             // An empty or non-numeric limit is stored as 0. ConfigureControls shows 0 or less as
             // an empty box, so an empty box round-trips as 0.
             _settings.PhotoLimit = int.TryParse(_photoLimitBox.Text.Trim(), out var limitValue)
-                ? PhotoSearchOptions.NormalizeLimit(limitValue) : 0;
+                ? PhotoSearchOptions.NormalizeLimit(limitValue) : PhotoSearchOptions.NoLimit;
             _settings.ApplyNamingRule(rule);
             _settings.Save();
-            FastExit();
+            CloseOnce();
         }
 
         /// <summary>
@@ -921,7 +921,7 @@ namespace DalraVel.Viewer
                 return;
             }
             new SkuGallerySettings().Save();
-            FastExit();
+            CloseOnce();
         }
 
         /// <summary>
@@ -935,7 +935,7 @@ namespace DalraVel.Viewer
         }
 
         /// <summary>
-        /// Once the close is not cancelled, the flag is set so that a later FastExit call does not
+        /// Once the close is not cancelled, the flag is set so that a later CloseOnce call does not
         /// call Close a second time on a closing window.
         /// </summary>
         protected override void OnClosing(CancelEventArgs e)
@@ -943,7 +943,7 @@ namespace DalraVel.Viewer
             base.OnClosing(e);
             if (!e.Cancel)
             {
-                _isFastClosing = true;
+                _isClosing = true;
             }
         }
 
@@ -971,10 +971,10 @@ namespace DalraVel.Viewer
         /// The flag keeps Close from running twice when OK or Reset closes the window and Cancel
         /// fires afterwards.
         /// </summary>
-        private void FastExit()
+        private void CloseOnce()
         {
-            if (_isFastClosing) return;
-            _isFastClosing = true;
+            if (_isClosing) return;
+            _isClosing = true;
             Close();
         }
 
@@ -1046,12 +1046,12 @@ namespace DalraVel.Viewer
 
         private static Style CreateNavigationItemStyle()
         {
-            var itemTemplate = new FrameworkElementFactory(typeof(Border));
-            itemTemplate.Name = "Border";
-            itemTemplate.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
-            itemTemplate.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
-            itemTemplate.SetValue(Border.PaddingProperty, new Thickness(9, 6, 8, 6));
-            itemTemplate.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 1, 0, 1));
+            var border = new FrameworkElementFactory(typeof(Border));
+            border.Name = "Border";
+            border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
+            border.SetValue(Border.CornerRadiusProperty, new CornerRadius(4));
+            border.SetValue(Border.PaddingProperty, new Thickness(9, 6, 8, 6));
+            border.SetValue(FrameworkElement.MarginProperty, new Thickness(0, 1, 0, 1));
 
             var accent = new FrameworkElementFactory(typeof(Border));
             accent.Name = "Accent";
@@ -1066,13 +1066,13 @@ namespace DalraVel.Viewer
 
             var content = new FrameworkElementFactory(typeof(ContentPresenter));
             content.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-            var stack = new FrameworkElementFactory(typeof(Grid));
-            stack.AppendChild(accent);
-            stack.AppendChild(content);
-            itemTemplate.AppendChild(stack);
+            var grid = new FrameworkElementFactory(typeof(Grid));
+            grid.AppendChild(accent);
+            grid.AppendChild(content);
+            border.AppendChild(grid);
 
             var template = new ControlTemplate(typeof(ListBoxItem));
-            template.VisualTree = itemTemplate;
+            template.VisualTree = border;
             var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             hover.Setters.Add(new Setter(Border.BackgroundProperty, Brush(AccentTintHex), "Border"));
             template.Triggers.Add(hover);

@@ -52,7 +52,7 @@ internal sealed class SkuGallerySettings
     public string NamingPattern { get; set; } = string.Empty;
     public string NamingFrontTokens { get; set; } = "fronte, front";
     public string NamingBackTokens { get; set; } = "retro, back";
-    public int NamingSeasonPrefixLength { get; set; } = 3;
+    public int NamingSeasonPrefixLength { get; set; } = NamingRule.DefaultSeasonPrefixLength;
     public bool NamingHasSeason { get; set; } = true;
     public bool NamingHasColor { get; set; } = true;
     public int NamingSeasonPosition { get; set; } = 1;
@@ -78,7 +78,7 @@ internal sealed class SkuGallerySettings
     public bool LatestSeasonOnly { get; set; }
     public bool UseMySql { get; set; }
     public string SeasonFilter { get; set; } = string.Empty;
-    public int PhotoLimit { get; set; } = 10;
+    public int PhotoLimit { get; set; } = PhotoSearchOptions.DefaultLimit;
 
     // Posizione e dimensione persistenti della finestra principale.
     public double? ViewerLeft { get; set; }
@@ -168,7 +168,7 @@ internal sealed class SkuGallerySettings
             else if (key.Equals("MySqlPathColumn", StringComparison.OrdinalIgnoreCase)) settings.MySqlPathColumn = value.Length > 0 ? value : "path";
             else if (key.Equals("MySqlSkuColumn", StringComparison.OrdinalIgnoreCase)) settings.MySqlSkuColumn = value;
             else if (key.Equals("SeasonFilter", StringComparison.OrdinalIgnoreCase)) { settings.SeasonFilter = value; selectionLoaded = true; }
-            else if (key.Equals("PhotoLimit", StringComparison.OrdinalIgnoreCase)) { settings.PhotoLimit = int.TryParse(value, out var l) ? PhotoSearchOptions.NormalizeLimit(l) : 0; selectionLoaded = true; }
+            else if (key.Equals("PhotoLimit", StringComparison.OrdinalIgnoreCase)) { settings.PhotoLimit = int.TryParse(value, out var l) ? PhotoSearchOptions.NormalizeLimit(l) : PhotoSearchOptions.NoLimit; selectionLoaded = true; }
             else if (key.Equals("ViewerLeft", StringComparison.OrdinalIgnoreCase)) settings.ViewerLeft = ParseNullableDouble(value);
             else if (key.Equals("ViewerTop", StringComparison.OrdinalIgnoreCase)) settings.ViewerTop = ParseNullableDouble(value);
             else if (key.Equals("ViewerWidth", StringComparison.OrdinalIgnoreCase)) settings.ViewerWidth = ParseNullableDouble(value);
@@ -182,7 +182,7 @@ internal sealed class SkuGallerySettings
         if (!selectionLoaded)
         {
             settings.LatestSeasonOnly = true;
-            settings.PhotoLimit = 0;
+            settings.PhotoLimit = PhotoSearchOptions.NoLimit;
             settings.PhotoSortOrder = PhotoSortOrder.NewestFirst;
             settings.NamingMode = "positions";
         }
@@ -268,7 +268,7 @@ internal sealed class SkuGallerySettings
     /// </summary>
     private static string NormalizeDock(string value)
     {
-        foreach (var b in PaneDocks) if (string.Equals(value, b, StringComparison.OrdinalIgnoreCase)) return b;
+        foreach (var dock in PaneDocks) if (string.Equals(value, dock, StringComparison.OrdinalIgnoreCase)) return dock;
         return "Right";
     }
 
