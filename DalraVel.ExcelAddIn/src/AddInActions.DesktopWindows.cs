@@ -50,7 +50,7 @@ namespace DalraVel.ExcelAddIn
                     "--owner",
                     owner == null ? "0" : owner.Handle.ToInt64().ToString(CultureInfo.InvariantCulture)
                 }).ToArray());
-                OpenDesktopWindow(options, closed == null ? null : (Action)(() => Post(uiContext, closed)),
+                OpenDesktopWindow(options, closed == null ? null : () => Post(uiContext, closed),
                     message => PostMessage(uiContext, "Could not open " + name + ": " + message, MessageBoxIcon.Warning));
             }
             catch (Exception ex)

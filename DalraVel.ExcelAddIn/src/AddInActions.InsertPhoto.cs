@@ -4,9 +4,7 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
 using Microsoft.Office.Interop.Excel;
-using ExcelApplication = Microsoft.Office.Interop.Excel.Application;
 using DalraVel.Core;
 
 namespace DalraVel.ExcelAddIn

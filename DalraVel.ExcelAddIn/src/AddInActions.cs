@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -272,8 +271,8 @@ namespace DalraVel.ExcelAddIn
                 return;
             }
 
-            var viewerPath = FindWorkerPath();
-            if (viewerPath == null)
+            var workerPath = FindWorkerPath();
+            if (workerPath == null)
             {
                 ShowWorkerMissing();
                 return;
@@ -297,7 +296,7 @@ namespace DalraVel.ExcelAddIn
             // Captured on the calling thread so errors from the background run can be shown back
             // on it.
             var uiContext = SynchronizationContext.Current;
-            Task.Run(() => RunIndexProcess(viewerPath, arguments, progressPath, uiContext));
+            Task.Run(() => RunIndexProcess(workerPath, arguments, progressPath, uiContext));
         }
 
         private static void DeleteQuietly(string path)
@@ -1142,8 +1141,7 @@ namespace DalraVel.ExcelAddIn
 
         public static bool InsertPhotoIntoActiveCell(string photoPath, double heightPoints)
         {
-            string errorMessage;
-            return InsertPhotoIntoActiveCell(photoPath, heightPoints, out errorMessage);
+            return InsertPhotoIntoActiveCell(photoPath, heightPoints, out _);
         }
     }
 }
