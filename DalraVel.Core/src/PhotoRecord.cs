@@ -6,7 +6,7 @@ namespace DalraVel.Core;
 /// <param name="FileName">The file name without its directory.</param>
 /// <param name="FullPath">The full path of the file.</param>
 /// <param name="SeasonPrefix">The season prefix taken from the start of the name.</param>
-/// <param name="FullSku">The season and model codes joined by the separator, or the model alone with no season.</param>
+/// <param name="FullSku">The season and model codes joined by the separator; with no season the model, and with no model the name without its extension.</param>
 /// <param name="ModelCode">The model code.</param>
 /// <param name="ColorCode">The colour code.</param>
 /// <param name="Kind">Whether the photo shows the front, the back or something else.</param>
